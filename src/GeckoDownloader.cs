@@ -202,6 +202,7 @@ namespace Gecko
                         lstDownLoad.Add(download);
 
                         download.Launcher.SaveToDisk(file, false);
+                        OnDownloadStarted(new GeckoDownloaderEventArgs(download));
                         
                         return true;
                     }

@@ -37,11 +37,13 @@ namespace Gecko.Tests
         public void DownloadOfEndingSourceIsSavedAndReportedFinished()
         {
             byte[] bytes = Encoding.ASCII.GetBytes("downloaded bytes");
-            Download download = NewDownload(new MemoryStream(bytes), 30), finished = null;
+            Download download = NewDownload(new MemoryStream(bytes), 30), started = null, finished = null;
+            _downloader.DownloadStarted += (s, e) => started = e.Download;
             _downloader.DownloadFinished += (s, e) => finished = e.Download;
             string msg = null;
 
             Assert.True(_downloader.DownloadFile(download, ref msg));
+            Assert.Same(download, started);
             Assert.Equal(1, _downloader.GetDownloadNum);
             PumpUntilNonePending(() => finished != null);
             Assert.Same(download, finished);
@@ -73,12 +75,15 @@ namespace Gecko.Tests
             relative.FileName = "relative.bin";
             noLauncher.Launcher = null;
             string msg = null;
+            bool started = false;
+            _downloader.DownloadStarted += (s, e) => started = true;
 
             Assert.False(_downloader.DownloadFile(relative, ref msg));
             Assert.False(string.IsNullOrEmpty(msg));
             msg = null;
             Assert.False(_downloader.DownloadFile(noLauncher, ref msg));
             Assert.Null(msg);
+            Assert.False(started);
             Assert.Equal(0, _downloader.GetDownloadNum);
         }
     }
