@@ -98,6 +98,8 @@ namespace Gecko
             }
             if (!_cancelled)
             {
+                // Saving over a file replaces it.
+                File.Delete(fileName);
                 File.Move(fileName + ".part", fileName);
             }
         }
