@@ -158,7 +158,13 @@ namespace Gecko
             if (null != DownloadStarted)
             {
                 // The sender is always null, not this instance.
-                DownloadStarted(null, e);
+                try
+                {
+                    DownloadStarted(null, e);
+                }
+                catch (Exception) // a handler's exception stops no download or tick
+                {
+                }
             }
         }
 
@@ -166,7 +172,13 @@ namespace Gecko
         {
             if (null != DownloadFinished)
             {
-                DownloadFinished(null, e);
+                try
+                {
+                    DownloadFinished(null, e);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -174,7 +186,13 @@ namespace Gecko
         {
             if (null != DownloadTimeOut)
             {
-                DownloadTimeOut(null, e);
+                try
+                {
+                    DownloadTimeOut(null, e);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -199,9 +217,8 @@ namespace Gecko
                             _timer.Start();
                         }
 
-                        lstDownLoad.Add(download);
-
                         download.Launcher.SaveToDisk(file, false);
+                        lstDownLoad.Add(download);
                         OnDownloadStarted(new GeckoDownloaderEventArgs(download));
                         
                         return true;

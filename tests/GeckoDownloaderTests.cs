@@ -33,13 +33,17 @@ namespace Gecko.Tests
             Assert.Equal(0, _downloader.GetDownloadNum);
         }
 
+        private static void Throw(object sender, GeckoDownloaderEventArgs e) => throw new InvalidOperationException("handler failed");
+
         [Fact]
-        public void DownloadOfEndingSourceIsSavedAndReportedFinished()
+        public void DownloadOfEndingSourceIsSavedAndReportedFinishedThoughHandlersThrow()
         {
             byte[] bytes = Encoding.ASCII.GetBytes("downloaded bytes");
             Download download = NewDownload(new MemoryStream(bytes), 30), started = null, finished = null;
             _downloader.DownloadStarted += (s, e) => started = e.Download;
             _downloader.DownloadFinished += (s, e) => finished = e.Download;
+            _downloader.DownloadStarted += Throw;
+            _downloader.DownloadFinished += Throw;
             string msg = null;
 
             Assert.True(_downloader.DownloadFile(download, ref msg));
@@ -49,15 +53,18 @@ namespace Gecko.Tests
             Assert.Same(download, finished);
             Assert.Equal(bytes, File.ReadAllBytes(download.FileName));
             Assert.False(File.Exists(download.FileName + ".part"));
+            _downloader.DownloadStarted -= Throw;
+            _downloader.DownloadFinished -= Throw;
         }
 
         [Fact]
-        public void DownloadPastEndTimeIsReportedTimedOutAndPartDeleted()
+        public void DownloadPastEndTimeIsReportedTimedOutAndPartDeletedThoughHandlerThrows()
         {
             using (var pipe = new AnonymousPipeServerStream(PipeDirection.Out))
             {
                 Download download = NewDownload(new AnonymousPipeClientStream(PipeDirection.In, pipe.ClientSafePipeHandle), -1), timedOut = null;
                 _downloader.DownloadTimeOut += (s, e) => timedOut = e.Download;
+                _downloader.DownloadTimeOut += Throw;
                 string msg = null;
 
                 Assert.True(_downloader.DownloadFile(download, ref msg));
@@ -65,20 +72,25 @@ namespace Gecko.Tests
                 PumpUntilNonePending(() => timedOut != null);
                 Assert.Same(download, timedOut);
                 Assert.False(File.Exists(download.FileName + ".part"));
+                _downloader.DownloadTimeOut -= Throw;
             }
         }
 
         [Fact]
-        public void DownloadFileRefusesRelativePathAndMissingLauncher()
+        public void DownloadFileRefusesRelativePathMissingFolderAndMissingLauncher()
         {
-            Download relative = NewDownload(new MemoryStream(), 30), noLauncher = NewDownload(null, 30);
+            Download relative = NewDownload(new MemoryStream(), 30), noFolder = NewDownload(new MemoryStream(), 30), noLauncher = NewDownload(null, 30);
             relative.FileName = "relative.bin";
+            noFolder.FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "a.bin");
             noLauncher.Launcher = null;
             string msg = null;
             bool started = false;
             _downloader.DownloadStarted += (s, e) => started = true;
 
             Assert.False(_downloader.DownloadFile(relative, ref msg));
+            Assert.False(string.IsNullOrEmpty(msg));
+            msg = null;
+            Assert.False(_downloader.DownloadFile(noFolder, ref msg));
             Assert.False(string.IsNullOrEmpty(msg));
             msg = null;
             Assert.False(_downloader.DownloadFile(noLauncher, ref msg));
