@@ -59,8 +59,8 @@ namespace Gecko
                         // The final file name existing is taken as success.
                         if (System.IO.File.Exists(item.FileName)) // 检查文件是否已经下载成功
                         {
-                            // flag is false here, so the launcher is not cancelled when a download
-                            // completes.
+                            // cancelLauncher is false here, so the launcher is not cancelled when a
+                            // download completes.
                             DownComplete(item, false); // 下载完成
                             continue;
                         }
@@ -115,11 +115,11 @@ namespace Gecko
             }
         }
 
-        private void DownComplete(Download download, bool flag) // 下载完成处理
+        private void DownComplete(Download download, bool cancelLauncher) // 下载完成处理
         {
             downComplete.Add(download);
             OnDownloadFinished(new GeckoDownloaderEventArgs(download));
-            if (flag && (download.Launcher != null))
+            if (cancelLauncher && (download.Launcher != null))
             {
                 download.Launcher.Cancel(-1);
             }
